@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using Fleck;
+using System.Security.Cryptography.X509Certificates;
+using System.Net.Security;
+
+namespace TeldaLia
+{
+    public static class WebSocket
+    {
+        private static WebSocketServer server;
+        public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            return sslPolicyErrors == SslPolicyErrors.None;
+        }
+        public static void Stop()
+        {
+            if (server != null)
+            {
+                server.Dispose();
+                server = null;
+            }
+        }
+        public static void Start(IntPtr hwndParent)
+        {
+            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
+            FleckLog.Level = LogLevel.Debug;
+
+            server = new WebSocketServer("ws://127.0.0.1:8139", false);
+
+            server.Start(socket =>
+            {
+                socket.OnOpen = () => { Console.WriteLine("Open!"); };
+                socket.OnClose = () => { Console.WriteLine("Close!"); };
+                socket.OnMessage = message =>
+                {
+                    TokenSigningSHA2 callToken = new TokenSigningSHA2(res => socket.Send(res), hwndParent);
+                    callToken.OpenStandardStreamIn(message);
+                };
+                socket.OnError = ex => System.Windows.Forms.MessageBox.Show(ex.Message);
+            });
+        }
+    }
+}

@@ -678,7 +678,7 @@ namespace TeldaLia
             // 
             // timerSyncMissingInv
             // 
-            this.timerSyncMissingInv.Enabled = false;
+            this.timerSyncMissingInv.Enabled = true;
             this.timerSyncMissingInv.Interval = 4000;
             this.timerSyncMissingInv.Tick += new System.EventHandler(this.timerSyncMissingInv_Tick);
             // 

@@ -41,7 +41,17 @@ namespace TeldaLia
                 }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new MainForm());
+                // Under Mono the message loop runs no timers while its main form stays hidden, so
+                // there the hidden form runs without being the loop's main form.
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    new MainForm();
+                    Application.Run();
+                }
+                else
+                {
+                    Application.Run(new MainForm());
+                }
             }
             catch (Exception exception)
             {

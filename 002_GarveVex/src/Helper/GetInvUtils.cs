@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using RestSharp;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,6 +16,14 @@ namespace GarveVex.Helper
     {
         private static ILog logger = LogManager.GetLogger(typeof(GetInvUtils));
 
+        /// <summary>
+        /// The tax portal's base address: appSettings "UrlTaxPortal", else the portal's own.
+        /// </summary>
+        public static string TaxPortalUrl
+        {
+            get { return ConfigurationManager.AppSettings["UrlTaxPortal"] ?? "https://hoadondientu.gdt.gov.vn:30000"; }
+        }
+
         public static PurchaseInvTG GetInvoiceDetailJsonFromTax(PurchaseInvTG purchaseInvTG, string token)
         {
             // The query values are inserted without URL encoding, so the four identifiers must
@@ -22,7 +31,7 @@ namespace GarveVex.Helper
             string param = $"nbmst={purchaseInvTG.NBMST}&khhdon={purchaseInvTG.KHHDon}&shdon={purchaseInvTG.SHDon}&khmshdon={purchaseInvTG.KHMSHDon}";
             PurchaseInvTG result = new PurchaseInvTG();
             int messageCount = 0;
-            var url = $"https://hoadondientu.gdt.gov.vn:30000/query/invoices/detail?{param}";
+            var url = $"{TaxPortalUrl}/query/invoices/detail?{param}";
             // The loop makes at most three requests. It counts both non-OK responses and OK
             // responses whose body deserializes to null, and it does not wait between attempts.
             do
@@ -352,8 +361,8 @@ namespace GarveVex.Helper
                     {
                         THTTLPhi tTLPhi = new THTTLPhi()
                         {
-                            TLPhi = item.tlphi,
-                            TPhi = item.tphi == null ? 0 : item.tphi
+                            TLPhi = item.TLPhi,
+                            TPhi = item.TPhi == null ? 0 : item.TPhi
                         };
                     }
                 }

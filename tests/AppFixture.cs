@@ -21,8 +21,14 @@ namespace Tests
     public class AppFixture : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "teldalia-tests-" + Guid.NewGuid().ToString("N"));
-        public readonly MainForm Form;
+        public MainForm Form;
+        /// <summary>
+        /// Whether the missing-invoice check was on when the form was built, before the fixture
+        /// stopped the timers so that the tests run the jobs themselves.
+        /// </summary>
+        public bool MissingInvCheckEnabled;
         private readonly HttpListener servers;
+        private readonly Thread ui;
 
         public AppFixture()
         {
@@ -33,7 +39,22 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(Data, "portal", "invoices"));
             File.WriteAllText(Path.Combine(Data, "portal", "users.txt"), "");
             servers = Servers.Program.Start(8150, Data);
-            Form = new MainForm();
+            // The form lives on a thread of its own with a message loop, as under Program.Main.
+            using (ManualResetEventSlim ready = new ManualResetEventSlim())
+            {
+                ui = new Thread(() =>
+                {
+                    Form = new MainForm();
+                    MissingInvCheckEnabled = Form.timerSyncMissingInv.Enabled;
+                    foreach (System.Windows.Forms.Timer timer in new[] { Form.timerSync, Form.timerReSync, Form.timerUpdateStatus, Form.timerSyncMissingInv })
+                        timer.Stop();
+                    ready.Set();
+                    System.Windows.Forms.Application.Run();
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                ready.Wait();
+            }
         }
 
         public string Data => Path.Combine(Root, "servers");
@@ -45,6 +66,13 @@ namespace Tests
             WebSocket.Stop();
             TaxSyncWebSocketServer.Stop();
             servers.Stop();
+            Form.Invoke(new Action(() =>
+            {
+                Form.Dispose();
+                System.Windows.Forms.Application.ExitThread();
+            }));
+            ui.Join();
+            Directory.Delete(Root, true);
         }
 
         /// <summary>

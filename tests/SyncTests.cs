@@ -89,7 +89,7 @@ namespace Tests
         [Fact]
         public void An_invoice_of_this_month_that_the_unit_lacks_is_sent_shortly_after_start()
         {
-            Assert.True(app.Form.timerSyncMissingInv.Enabled);
+            Assert.True(app.MissingInvCheckEnabled);
             string unit = app.Connect("0600000005", "p", "p");
             app.Invoice("0600000005", "0100000001", 31, DateTime.Today);
             app.Invoice("0600000005", "0100000001", 32, DateTime.Today);

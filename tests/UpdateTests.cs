@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using AutoUpdaterDotNET;
 using EasyInvoiceSigning.Common;
@@ -78,30 +79,56 @@ namespace Tests
             // The program holds the local sockets; the fixture's own program gives them up meanwhile.
             WebSocket.Stop();
             TaxSyncWebSocketServer.Stop();
+            StopPrograms();
             try
             {
                 ProcessStartInfo start = new ProcessStartInfo(Path.Combine(program, "TeldaLia"), "TeldaLia.exe") { WorkingDirectory = program, UseShellExecute = false };
                 start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(program, "data");
-                int first = Process.Start(start).Id;
+                Process first = Process.Start(start);
                 bool updated = false;
                 for (int i = 0; i < 600 && !updated; i++)
                 {
                     Thread.Sleep(100);
                     updated = versions.All(version => File.Exists(Path.Combine(program, "new-" + version + ".txt")))
-                        && Process.GetProcessesByName("TeldaLia").Any(p => p.Id != first);
+                        && first.HasExited && Listening();
                 }
                 Assert.True(updated);
             }
             finally
             {
-                for (int i = 0; i < 100 && Process.GetProcessesByName("TeldaLia").Any(); i++)
-                {
-                    foreach (Process process in Process.GetProcessesByName("TeldaLia"))
-                        process.Kill();
-                    Thread.Sleep(100);
-                }
+                StopPrograms();
                 WebSocket.Start(app.Form.Handle);
                 TaxSyncWebSocketServer.Start(app.Form.Handle);
+            }
+        }
+
+        /// <summary>
+        /// Whether a program answers on the signing socket.
+        /// </summary>
+        private static bool Listening()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", 8139))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Ends every program named TeldaLia and waits until none is left, so that a new one does not
+        /// take it for a running instance.
+        /// </summary>
+        private static void StopPrograms()
+        {
+            for (int i = 0; i < 600 && Process.GetProcessesByName("TeldaLia").Any(); i++)
+            {
+                foreach (Process process in Process.GetProcessesByName("TeldaLia"))
+                    process.Kill();
+                Thread.Sleep(100);
             }
         }
     }

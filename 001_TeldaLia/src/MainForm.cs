@@ -65,6 +65,10 @@ namespace TeldaLia
                 {
                     try { ConnectedUnits.DeletePending(); }
                     catch (Exception ex) { logger.Error("Connection cleanup failed", ex); }
+                    // On an exit from the form's own thread, the icon is removed here rather than
+                    // by its finalizer, which under Mono can stall the exit for tens of seconds.
+                    if (!InvokeRequired)
+                        notifyIcon.Dispose();
                 };
 
                 string urlUpdate = ConfigurationManager.AppSettings["UrlUpdateMulVerHDDV"];

@@ -3,12 +3,13 @@
 // with version and url) and raises ParseUpdateInfoEvent with it; DownloadUpdate saves the item's
 // file into DownloadPath and starts the install: a zip through ZipExtractor.exe, copied there
 // from the program's folder, with the arguments "zip" "folder" "exe".
-// Start runs the check in the background unless Synchronous is set.
+// Start reads the feed in the background unless Synchronous is set.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -63,22 +64,30 @@ namespace AutoUpdaterDotNET
 
         public static void Start(string appCast, Assembly myAssembly = null)
         {
+            // The event is raised on the caller's thread (the UI thread), where its handler may end
+            // the program.
+            SynchronizationContext context = SynchronizationContext.Current;
             Action check = () =>
             {
+                string remoteData;
                 try
                 {
-                    string remoteData;
                     using (WebClient client = new WebClient())
                     {
                         remoteData = client.DownloadString(appCast);
                     }
-                    ParseUpdateInfoEvent?.Invoke(new ParseUpdateInfoEventArgs(remoteData));
                 }
                 catch (Exception ex)
                 {
                     if (ReportErrors)
                         MessageBox.Show(ex.Message, "Update check failed");
+                    return;
                 }
+                ParseUpdateInfoEventArgs args = new ParseUpdateInfoEventArgs(remoteData);
+                if (context == null || Synchronous)
+                    ParseUpdateInfoEvent?.Invoke(args);
+                else
+                    context.Post(state => ParseUpdateInfoEvent?.Invoke(args), null);
             };
             if (Synchronous)
                 check();
@@ -101,23 +110,23 @@ namespace AutoUpdaterDotNET
             {
                 string programFolder = AppDomain.CurrentDomain.BaseDirectory;
                 string extractor = Path.Combine(DownloadPath, "ZipExtractor.exe");
+                string arguments = "\"" + filePath + "\" \"" + programFolder + "\" \"" + Assembly.GetEntryAssembly().Location + "\"";
                 string host = Path.Combine(programFolder, "ZipExtractor");
                 if (File.Exists(host))
                 {
                     // Off Windows, Mono runs a program's managed children under the program's own
-                    // host, so a script takes the extractor's place and runs it under the host
-                    // named ZipExtractor, whoever starts it.
-                    File.WriteAllText(extractor, "#!/bin/sh\nexec \"" + host + "\" \"" + Path.Combine(programFolder, "ZipExtractor.exe") + "\" \"$@\"\n");
+                    // host, so the extractor runs under the host named ZipExtractor, and a script
+                    // in its place does the same for a caller that starts it later.
+                    string program = "\"" + Path.Combine(programFolder, "ZipExtractor.exe") + "\"";
+                    File.WriteAllText(extractor, "#!/bin/sh\nexec \"" + host + "\" " + program + " \"$@\"\n");
                     Process.Start("chmod", "+x \"" + extractor + "\"").WaitForExit();
+                    info = new ProcessStartInfo(host, program + " " + arguments) { UseShellExecute = true };
                 }
                 else
                 {
                     File.Copy(Path.Combine(programFolder, "ZipExtractor.exe"), extractor, true);
+                    info = new ProcessStartInfo(extractor, arguments) { UseShellExecute = true };
                 }
-                info = new ProcessStartInfo(extractor, "\"" + filePath + "\" \"" + programFolder + "\" \"" + Assembly.GetEntryAssembly().Location + "\"")
-                {
-                    UseShellExecute = true
-                };
             }
             if (RunUpdateAsAdmin)
                 info.Verb = "runas";

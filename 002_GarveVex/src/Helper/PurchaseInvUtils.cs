@@ -128,8 +128,7 @@ namespace GarveVex.Helper
         public static void SaveStatus(SyncStatus status, string message, string taxCode, string adminTaxCode = null)
         {
             string[] unit = ReadUnitData(taxCode);
-            Call(unit[2], unit[0], unit[1], "api/status", Method.POST,
-                new { status = status.ToString(), message, taxCode, adminTaxCode }, taxCode, 0, unit.Length > 3 ? unit[3] : null);
+            Call(unit, "api/status", Method.POST, new { status = status.ToString(), message, taxCode, adminTaxCode }, taxCode);
         }
 
         /// <summary>
@@ -138,6 +137,14 @@ namespace GarveVex.Helper
         public static string[] ReadUnitData(string taxCode)
         {
             return File.ReadAllLines(MetadataFile("data_" + taxCode + ".txt"));
+        }
+
+        /// <summary>
+        /// Calls the server of the unit whose data file lines are given.
+        /// </summary>
+        public static string Call(string[] unit, string path, Method method, object body, string taxCode, int type = 0)
+        {
+            return Call(unit[2], unit[0], unit[1], path, method, body, taxCode, type, unit.Length > 3 ? unit[3] : null);
         }
 
         /// <summary>

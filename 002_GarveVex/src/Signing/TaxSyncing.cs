@@ -70,9 +70,8 @@ namespace EasyInvoiceSigning_TaxSigningCore.Signing
             DateTime from = new DateTime(to.Year, to.Month, 1);
             string[] unit = { model.AdminUser, model.AdminPass, model.Domain, model.TaxCode };
             string token = SignIn(model.AdminUser, model.AdminPass);
-            string keys = PurchaseInvUtils.Call(model.Domain, model.AdminUser, model.AdminPass,
-                "api/invoices/keys?from=" + from.ToString("yyyy-MM-dd") + "&to=" + to.ToString("yyyy-MM-dd"),
-                Method.GET, null, model.AdminTax, 0, model.TaxCode);
+            string keys = PurchaseInvUtils.Call(unit,
+                "api/invoices/keys?from=" + from.ToString("yyyy-MM-dd") + "&to=" + to.ToString("yyyy-MM-dd"), Method.GET, null, model.AdminTax);
             HashSet<string> present = new HashSet<string>(JsonConvert.DeserializeObject<List<string>>(keys));
             List<PurchaseInvTG> missing = ListForUnit(token, from, to, model.Domain).Where(inv => !present.Contains(Key(inv))).ToList();
             foreach (string key in SendInvoices(missing, token, model.AdminTax, unit))
@@ -96,8 +95,7 @@ namespace EasyInvoiceSigning_TaxSigningCore.Signing
                     string token = SignIn(unit[0], unit[1]);
                     var statuses = ListPurchaseInvoices(token, thisMonth.AddMonths(-1), thisMonth.AddDays(-1))
                         .Select(inv => new { key = Key(inv), tthai = inv.Tthai });
-                    PurchaseInvUtils.Call(unit[2], unit[0], unit[1], "api/invoices/status", Method.POST, statuses,
-                        connectedUnit.TaxCode, 0, unit.Length > 3 ? unit[3] : null);
+                    PurchaseInvUtils.Call(unit, "api/invoices/status", Method.POST, statuses, connectedUnit.TaxCode);
                 }
                 catch (Exception ex)
                 {
@@ -168,16 +166,15 @@ namespace EasyInvoiceSigning_TaxSigningCore.Signing
                     failed.Add(Key(inv));
                     continue;
                 }
-                PurchaseInvUtils.Call(unit[2], unit[0], unit[1], "api/invoices", Method.POST, invoice, taxCode, 0, unit.Length > 3 ? unit[3] : null);
+                PurchaseInvUtils.Call(unit, "api/invoices", Method.POST, invoice, taxCode);
             }
             return failed;
         }
 
         private static void ReportProgress(RecoverDataInfo info, string status, string message, bool isResync, string[] unit, int type)
         {
-            PurchaseInvUtils.Call(unit[2], unit[0], unit[1], "api/sync/progress", Method.POST,
-                new { idProgress = info.IdProgress, status, message, isResync, syncType = info.SyncType },
-                info.ForceTaxCode, type, unit.Length > 3 ? unit[3] : null);
+            PurchaseInvUtils.Call(unit, "api/sync/progress", Method.POST,
+                new { idProgress = info.IdProgress, status, message, isResync, syncType = info.SyncType }, info.ForceTaxCode, type);
         }
     }
 }

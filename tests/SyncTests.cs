@@ -93,6 +93,9 @@ namespace Tests
             string unit = app.Connect("0600000005", "p", "p");
             app.Invoice("0600000005", "0100000001", 31, DateTime.Today);
             app.Invoice("0600000005", "0100000001", 32, DateTime.Today);
+            // A seller the unit's server leaves out; no auto sync has read that list before the check.
+            app.Invoice("0600000005", "0100000222", 33, DateTime.Today);
+            File.WriteAllText(Path.Combine(unit, "excludes.txt"), "0100000222\n");
             app.Run("timerSyncMissingInv_Tick", null, EventArgs.Empty);
             File.Delete(Path.Combine(unit, "invoices", "0100000001_1C26TAA_32.json"));
             File.SetLastWriteTime(Path.Combine(unit, "invoices", "0100000001_1C26TAA_31.json"), DateTime.Today.AddDays(-1));

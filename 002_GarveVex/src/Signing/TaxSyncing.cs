@@ -62,7 +62,7 @@ namespace EasyInvoiceSigning_TaxSigningCore.Signing
 
         /// <summary>
         /// Sends the unit's server this month's invoices that the tax portal lists and the server
-        /// lacks.
+        /// lacks, less those of the sellers the server leaves out.
         /// </summary>
         public void CheckInvMissByMonth(InvMissingDto model)
         {
@@ -70,6 +70,7 @@ namespace EasyInvoiceSigning_TaxSigningCore.Signing
             DateTime from = new DateTime(to.Year, to.Month, 1);
             string[] unit = { model.AdminUser, model.AdminPass, model.Domain, model.TaxCode };
             string token = SignIn(model.AdminUser, model.AdminPass);
+            PurchaseInvUtils.GetTaxCodeExcludes(model.Domain, model.AdminUser, model.AdminPass, model.TaxCode);
             string keys = PurchaseInvUtils.Call(unit,
                 "api/invoices/keys?from=" + from.ToString("yyyy-MM-dd") + "&to=" + to.ToString("yyyy-MM-dd"), Method.GET, null, model.AdminTax);
             HashSet<string> present = new HashSet<string>(JsonConvert.DeserializeObject<List<string>>(keys));

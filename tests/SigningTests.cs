@@ -24,12 +24,20 @@ namespace Tests
             string folder = Path.Combine(app.Root, "cert");
             Directory.CreateDirectory(folder);
             string Out(string name) => "\"" + Path.Combine(folder, name) + "\"";
-            AppFixture.RunTool("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=Test -days 30 -keyout " + Out("k.pem") + " -out " + Out("c.pem"));
-            AppFixture.RunTool("openssl", "pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:test -in " + Out("c.pem") + " -inkey " + Out("k.pem") + " -out " + Out("t.pfx"));
-            AppFixture.RunTool("openssl", "x509 -outform der -in " + Out("c.pem") + " -out " + Out("t.cer"));
-            AppFixture.RunTool("certmgr", "-importKey -c -p test My " + Out("t.pfx"));
-            AppFixture.RunTool("certmgr", "-add -c My " + Out("t.cer"));
-            X509Certificate2 cert = new X509Certificate2(Path.Combine(folder, "t.cer"));
+            // Mono's btls loses a stored key with a needlessly zero-led number (a few in a hundred of
+            // openssl's keys), so such a key is made again.
+            X509Certificate2 cert;
+            int tries = 0;
+            do
+            {
+                AppFixture.RunTool("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=Test -days 30 -keyout " + Out("k.pem") + " -out " + Out("c.pem"));
+                AppFixture.RunTool("openssl", "pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:test -in " + Out("c.pem") + " -inkey " + Out("k.pem") + " -out " + Out("t.pfx"));
+                AppFixture.RunTool("openssl", "x509 -outform der -in " + Out("c.pem") + " -out " + Out("t.cer"));
+                AppFixture.RunTool("certmgr", "-importKey -c -p test My " + Out("t.pfx"));
+                AppFixture.RunTool("certmgr", "-add -c My " + Out("t.cer"));
+                cert = new X509Certificate2(Path.Combine(folder, "t.cer"));
+            }
+            while (!Stored(cert) && ++tries < 10);
             byte[] one = SHA256.Create().ComputeHash(new byte[] { 1 });
             byte[] two = SHA256.Create().ComputeHash(new byte[] { 2 });
             JObject message = new JObject
@@ -49,6 +57,13 @@ namespace Tests
             Assert.Equal("ok", (string)array["result"]);
             Assert.True(key.VerifyHash(one, Convert.FromBase64String((string)array["signature"][0]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             Assert.True(key.VerifyHash(two, Convert.FromBase64String((string)array["signature"][1]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        private static bool Stored(X509Certificate2 cert)
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            return store.Certificates.Find(X509FindType.FindBySerialNumber, cert.SerialNumber, false)[0].HasPrivateKey;
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using log4net;
 using log4net.Config;
 using EasyInvoiceSigning.Common;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace TeldaLia
@@ -46,6 +47,9 @@ namespace TeldaLia
                 if (Type.GetType("Mono.Runtime") != null)
                 {
                     new MainForm();
+                    // Mono's own shutdown after the exit handlers at times never ends (its threads
+                    // wait on one another), so once those have run the process ends at once.
+                    AppDomain.CurrentDomain.ProcessExit += (s, e) => _exit(Environment.ExitCode);
                     Application.Run();
                 }
                 else
@@ -58,6 +62,9 @@ namespace TeldaLia
                 logger.Error("Program EX:", exception);
             }
         }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
 
         private static void CreateMetadataDirectory()
         {

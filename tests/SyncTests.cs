@@ -56,6 +56,9 @@ namespace Tests
             DateTime day = new DateTime(2026, 9, 1);
             string unit = app.Connect("0600000003", "p", "p", AppFixture.Period(1, day.AddDays(-30), day.AddDays(-1), "finished"), AppFixture.Period(2, day, day.AddDays(9), "syncing"));
             app.Invoice("0600000003", "0100000001", 11, day.AddDays(3));
+            // A seller the unit's server leaves out; no auto sync has read that list before the re-sync.
+            app.Invoice("0600000003", "0100000555", 12, day.AddDays(4));
+            File.WriteAllText(Path.Combine(unit, "excludes.txt"), "0100000555\n");
 
             app.Run("ReSyncWork");
 

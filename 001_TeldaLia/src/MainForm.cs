@@ -484,6 +484,7 @@ namespace TeldaLia
                                 if (syncProgress != null)
                                 {
                                     logger.Info("Start re-sync for " + penddingTaxCode + " at " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+                                    PurchaseInvUtils.GetTaxCodeExcludes(taxCode_proxy, adminTaxCodeUser, adminTaxCodePass, proxyCode);
                                     // The last sync time from the server wins. The file date is
                                     // parsed only when that is null, so the cast below cannot
                                     // fail.

@@ -83,13 +83,19 @@ namespace Tests
             typeof(MainForm).GetMethod(job, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, args);
         }
 
-        public static string Send(string url, string message)
+        /// <summary>
+        /// The answer to one message, sent as a page of the origin would, if any; null when the
+        /// server closes the connection instead.
+        /// </summary>
+        public static string Send(string url, string message, string origin = null)
         {
             string answer = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim())
             using (WebSocketSharp.WebSocket socket = new WebSocketSharp.WebSocket(url))
             {
+                socket.Origin = origin;
                 socket.OnMessage += (sender, e) => { answer = e.Data; done.Set(); };
+                socket.OnClose += (sender, e) => done.Set();
                 socket.Connect();
                 socket.Send(message);
                 done.Wait(TimeSpan.FromSeconds(20));

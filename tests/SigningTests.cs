@@ -73,5 +73,15 @@ namespace Tests
 
             Assert.Equal("invalid_argument", (string)answer["result"]);
         }
+
+        [Fact]
+        public void Only_pages_of_the_allowed_origins_are_answered()
+        {
+            Assert.Null(AppFixture.Send("ws://127.0.0.1:8139", "{\"type\":\"CERT\"}", "http://other.example"));
+            Assert.Equal("invalid_argument", (string)JObject.Parse(AppFixture.Send("ws://127.0.0.1:8139", "{\"type\":\"CERT\"}", "http://127.0.0.1:8150"))["result"]);
+
+            Assert.Null(AppFixture.Send("ws://127.0.0.1:8140", "{\"type\":\"CONNECT\",\"nonce\":\"o\",\"taxCode\":\"0500000009\",\"user\":\"u\",\"pass\":\"p\",\"domain\":\"http://other.example\"}", "http://other.example"));
+            Assert.False(File.Exists(Path.Combine(app.Metadata, "data_0500000009.txt")));
+        }
     }
 }

@@ -59,6 +59,8 @@ namespace Tests
             // A seller the unit's server leaves out; no auto sync has read that list before the re-sync.
             app.Invoice("0600000003", "0100000555", 12, day.AddDays(4));
             File.WriteAllText(Path.Combine(unit, "excludes.txt"), "0100000555\n");
+            // A unit whose portal password is not the one the tool holds: its re-sync fails.
+            string failing = app.Connect("0600000006", "bad", "right", AppFixture.Period(1, day, day.AddDays(9), "syncing"));
 
             app.Run("ReSyncWork");
 
@@ -66,6 +68,8 @@ namespace Tests
             Assert.Equal("finished", (string)Periods(unit)[1]["status"]);
             Assert.Equal("ReSyncSuccess", File.ReadAllLines(Path.Combine(app.Metadata, "status-sync_0600000003.txt"))[0]);
             Assert.Contains("\"status\":\"ReSyncSuccess\"", File.ReadAllText(Path.Combine(unit, "status.log")));
+            Assert.Equal("failed", (string)Periods(failing)[0]["status"]);
+            Assert.Equal("SyncFailAtResync", File.ReadAllLines(Path.Combine(app.Metadata, "status-sync_0600000006.txt"))[0]);
         }
 
         [Fact]

@@ -526,7 +526,7 @@ namespace TeldaLia
                                     else
                                         PurchaseInvUtils.WriteFailuerSync(penddingTaxCode, "", msgErr); // ghi log lỗi xml
 
-                                    PurchaseInvUtils.WriteStatusSync(SyncStatus.ReSyncSuccess, inforRes);
+                                    PurchaseInvUtils.WriteStatusSync(syncStatus, inforRes);
                                     PurchaseInvUtils.SaveStatus(syncStatus, msgErr, penddingTaxCode);
                                     logger.Info("Finish re-sync for " + penddingTaxCode + " at " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
                                 }

@@ -40,7 +40,13 @@ namespace TeldaLia
             {
                 socket.OnOpen = () => { Console.WriteLine("Open!"); };
                 socket.OnClose = () => { Console.WriteLine("Close!"); };
-                socket.OnMessage = message => socket.Send(HandleMessage(message));
+                socket.OnMessage = message =>
+                {
+                    if (WebSocket.IsAllowedOrigin(socket.ConnectionInfo.Origin))
+                        socket.Send(HandleMessage(message));
+                    else
+                        socket.Close();
+                };
                 socket.OnError = ex => logger.Error("Tax sync socket error", ex);
             });
         }

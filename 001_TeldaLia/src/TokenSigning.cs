@@ -81,18 +81,18 @@ namespace TeldaLia
 
         private void OpenErrorStandardStreamOut(string msgdata, string result)
         {
-            string a = "{\"api\": 1,\"nonce\": \"";
-            string c = "\",\"result\": \"";
-            string b = "\"}";
-            string str = a + extensionNonce + c + result + "\",\"message\": \"" + msgdata + b;
+            string a = "{\"api\": 1,\"nonce\": ";
+            string c = ",\"result\": \"";
+            string b = "}";
+            string str = a + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + c + result + "\",\"message\": " + Newtonsoft.Json.JsonConvert.ToString(msgdata) + b;
             _responseCallback(str);
         }
         private void OpenStandardMessageStreamOut(string message, string result)
         {
-            string a = "{\"api\": 1,\"nonce\": \"";
-            string c = "\",\"result\": \"";
+            string a = "{\"api\": 1,\"nonce\": ";
+            string c = ",\"result\": \"";
             string b = "}";
-            string str = a + extensionNonce + c + result + "\"," + message + b;
+            string str = a + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + c + result + "\"," + message + b;
             _responseCallback(str);
         }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using Fleck;
 using System.Security.Cryptography.X509Certificates;
@@ -13,6 +15,16 @@ namespace TeldaLia
         public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             return sslPolicyErrors == SslPolicyErrors.None;
+        }
+        /// <summary>
+        /// A browser names the page's origin, which must be among the AllowedOrigins setting; a
+        /// client that names none is no web page.
+        /// </summary>
+        public static bool IsAllowedOrigin(string origin)
+        {
+            return string.IsNullOrEmpty(origin) || (ConfigurationManager.AppSettings["AllowedOrigins"] ?? "")
+                .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Any(allowed => string.Equals(allowed, origin, StringComparison.OrdinalIgnoreCase));
         }
         public static void Stop()
         {
@@ -35,6 +47,11 @@ namespace TeldaLia
                 socket.OnClose = () => { Console.WriteLine("Close!"); };
                 socket.OnMessage = message =>
                 {
+                    if (!IsAllowedOrigin(socket.ConnectionInfo.Origin))
+                    {
+                        socket.Close();
+                        return;
+                    }
                     TokenSigningSHA2 callToken = new TokenSigningSHA2(res => socket.Send(res), hwndParent);
                     callToken.OpenStandardStreamIn(message);
                 };

@@ -20,7 +20,14 @@ namespace Fleck
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
         Action<Exception> OnError { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
         void Send(string message);
+        void Close();
+    }
+
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
     }
 
     public class WebSocketServer : IDisposable
@@ -43,16 +50,24 @@ namespace Fleck
             server.Stop();
         }
 
-        private class Connection : WebSocketBehavior, IWebSocketConnection
+        private class Connection : WebSocketBehavior, IWebSocketConnection, IWebSocketConnectionInfo
         {
             Action IWebSocketConnection.OnOpen { get; set; } = () => { };
             Action IWebSocketConnection.OnClose { get; set; } = () => { };
             Action<string> IWebSocketConnection.OnMessage { get; set; } = message => { };
             Action<Exception> IWebSocketConnection.OnError { get; set; } = ex => { };
 
+            IWebSocketConnectionInfo IWebSocketConnection.ConnectionInfo => this;
+            string IWebSocketConnectionInfo.Origin => Context.Origin;
+
             void IWebSocketConnection.Send(string message)
             {
                 Send(message);
+            }
+
+            void IWebSocketConnection.Close()
+            {
+                Context.WebSocket.Close();
             }
 
             protected override void OnOpen() => ((IWebSocketConnection)this).OnOpen();

@@ -58,6 +58,23 @@ namespace Tests
         }
 
         [Fact]
+        public void Detail_without_a_status_reads_line_fields_by_name_and_the_not_declared_rate()
+        {
+            JObject json = app.Invoice("0400000003", "0100000001", 8, new DateTime(2026, 11, 15));
+            json.Remove("tthai");
+            json["hdhhdvu"][0]["ttkhac"] = JArray.Parse("[{'ttruong':'VATAmount','dlieu':'10000'},{'ttruong':'Amount','dlieu':'110000'}]");
+            json["hdhhdvu"][1]["ltsuat"] = "KKNT";
+            File.WriteAllText(Path.Combine(app.Data, "portal", "invoices", "0400000003_0100000001_8.json"), json.ToString());
+
+            PurchaseInvoice invoice = GetInvUtils.GetInvoiceFromDetailJson(new PurchaseInvTG { NBMST = "0100000001", KHMSHDon = 1, KHHDon = "C26TAA", SHDon = 8 }, SignIn("0400000003"));
+
+            Assert.Equal(1, invoice.Status);
+            Assert.Equal(new decimal?[] { 110000m, 0m }, invoice.Prods.Select(p => p.Amount));
+            Assert.Equal(new decimal?[] { 10000m, 0m }, invoice.Prods.Select(p => p.VATAmount));
+            Assert.Equal(new[] { 10, -2 }, invoice.Prods.Select(p => p.VATRate));
+        }
+
+        [Fact]
         public void An_invoice_the_portal_does_not_have_gives_null()
         {
             string token = SignIn("0400000002");

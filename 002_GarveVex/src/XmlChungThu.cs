@@ -26,7 +26,7 @@ namespace GarveVex
         KhongCoTheCTS = 32,
         KhongCoTheCKS = 33,
         CKSCQTKhongHopLe = 34,
-        CQTDaKy = 34
+        CQTDaKy = 35
 
     }
 

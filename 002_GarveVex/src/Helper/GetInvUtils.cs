@@ -270,9 +270,9 @@ namespace GarveVex.Helper
             }
             // Formats with en-US grouping, then swaps the separators through a "*" placeholder so
             // dots group thousands and a comma marks decimals, and drops a ",00" fraction. For
-            // example 1234567.5 becomes "1,234,567.50", then "1.234.567,50"; 1500 becomes "1.500".
-            // Zero is handled above because "0,0.00" would render it as "00,00".
-            return money.Value.ToString("0,0.00", new System.Globalization.CultureInfo("en-US", false)).Replace(".", "*").Replace(",", ".").Replace("*", ",").Replace(",00", "");
+            // example 1234567.5 becomes "1,234,567.50", then "1.234.567,50"; 1500 becomes "1.500";
+            // 0.5 becomes "0,50".
+            return money.Value.ToString("#,0.00", new System.Globalization.CultureInfo("en-US", false)).Replace(".", "*").Replace(",", ".").Replace("*", ",").Replace(",00", "");
         }
         
         public static PurchaseInvoice GetInvoiceFromJson(PurchaseInvTG purchaseInvTG)
@@ -299,7 +299,7 @@ namespace GarveVex.Helper
                     TotalDiscount = purchaseInvTG.Ttcktmai == null ? 0 : (decimal)purchaseInvTG.Ttcktmai,
                     Currency = purchaseInvTG.DVTTe,
                     TaxAuthorityCode = purchaseInvTG.CQT,
-                    TypeSyncTax = (PurchaseInvoiceSnycTaxType)purchaseInvTG.Tthai.Value,
+                    TypeSyncTax = (PurchaseInvoiceSnycTaxType)(purchaseInvTG.Tthai ?? 1),
                     CreatedDate = DateTime.Now,
                     ModifiedDate = DateTime.Now,
                     TaxDeduction = 0,
@@ -389,7 +389,7 @@ namespace GarveVex.Helper
                 {
                     return -1;
                 }
-                else if (vatRateStr.Contains("KKKNT"))
+                else if (vatRateStr.Contains("KKNT"))
                 {
                     return -2;
                 }
@@ -418,12 +418,10 @@ namespace GarveVex.Helper
                 {
                     return 0;
                 }
-                // The first ttkhac entry whose ttruong contains the key supplies the value.
-                // Because the match is by substring, "Amount" also matches a field named
-                // "VATAmount" if that entry comes first. When nothing matches, or dlieu does not
-                // parse, the result is 0.
-                var infoKhac = (ttkhac as IEnumerable<dynamic>).Where(tt => tt.ttruong != null && tt.ttruong.Contains(key)).First();
-                return decimal.Parse(infoKhac.dlieu);
+                // The first ttkhac entry whose ttruong is the key supplies the value. When nothing
+                // matches, or dlieu does not parse, the result is 0.
+                var infoKhac = (ttkhac as IEnumerable<dynamic>).Where(tt => tt.ttruong != null && (string)tt.ttruong == key).First();
+                return decimal.Parse((string)infoKhac.dlieu);
             }
             catch (Exception)
             {

@@ -183,7 +183,7 @@ namespace EasyInvoiceSigning.Common
             {
                 foreach (FileInfo pair in pairs)
                 {
-                    zip.AddEntry(Path.GetFileName(pair.FullName), File.OpenRead(pair.FullName), 0L, null);
+                    zip.AddEntry(Path.GetFileName(pair.FullName), File.OpenRead(pair.FullName), true, 0L, null);
                 }
 
                 using (var output = File.OpenWrite(zipPath))

@@ -50,7 +50,7 @@ namespace Tests
         /// </summary>
         private void Update(string name, params string[] versions)
         {
-            string output = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("001_TeldaLia", "bin"));
+            string output = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("TeldaLia", "bin"));
             string program = Path.Combine(app.Root, "program-" + name);
             foreach (string file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {

@@ -8,8 +8,8 @@ public class ProcessManager
     private static extern bool ShowWindow(IntPtr handle, UInt32 nCmdShow);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool SetWindowPos(IntPtr handle, IntPtr p1
-        , int p2, int p3, int p4, int p5, UInt32 p6);
+    private static extern bool SetWindowPos(IntPtr handle, IntPtr insertAfter
+        , int x, int y, int width, int height, UInt32 flags);
 
     public static void SetProcessAlwaysTop(Process process)
     {

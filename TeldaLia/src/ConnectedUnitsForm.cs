@@ -213,7 +213,7 @@ namespace TeldaLia
                     {
                         // Rows.Count is read before the row is added, so the first unit gets STT
                         // 1, the second 2, and so on.
-                        int number = grid.Rows.Add(
+                        int index = grid.Rows.Add(
                             grid.Rows.Count + 1,
                             unit.TaxCode,
                             unit.ConnectedAt == null
@@ -221,7 +221,7 @@ namespace TeldaLia
                                 : unit.ConnectedAt.Value.ToString("dd/MM/yyyy HH:mm:ss"));
                         // The unit itself is kept on the row so a disconnect acts on the entry
                         // that was shown, not on a position in a list that may have changed since.
-                        grid.Rows[number].Tag = unit;
+                        grid.Rows[index].Tag = unit;
                     }
                     grid.ClearSelection(); // an accidental click must not read as chosen
                     if (scroll >= 0 && grid.Rows.Count > 0)
@@ -508,10 +508,8 @@ namespace TeldaLia
         private static int SpaceWidth(Font font)
         {
             // One space width as the difference between "a a" and "aa" without padding.
-            return TextRenderer.MeasureText("a a", font, Size.Empty,
-                TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width
-                - TextRenderer.MeasureText("aa", font, Size.Empty,
-                TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width;
+            return TextRenderer.MeasureText("a a", font, Size.Empty, WordFlags).Width
+                - TextRenderer.MeasureText("aa", font, Size.Empty, WordFlags).Width;
         }
 
         // Draws the circled '?' shown in the confirmation dialog, at 32px.
@@ -519,7 +517,7 @@ namespace TeldaLia
         {
             Bitmap bitmap = new Bitmap(32, 32);
             using (Graphics graphics = Graphics.FromImage(bitmap))
-            using (SolidBrush circle = new SolidBrush(Color.FromArgb(0, 103, 192)))
+            using (SolidBrush circle = new SolidBrush(OnColor))
             using (Font glyph = new Font("Segoe UI", 15f, FontStyle.Bold, GraphicsUnit.Pixel))
             using (StringFormat center = new StringFormat
             {

@@ -39,22 +39,22 @@ namespace TeldaLia
             }
         }
 
-        public int OpenStandardStreamIn(string str1)
+        public int OpenStandardStreamIn(string message)
         {
-            if (string.IsNullOrWhiteSpace(str1))
+            if (string.IsNullOrWhiteSpace(message))
             {
                 return 1;
             }
-            if (!str1.Contains("type") || !str1.Contains("nonce"))
+            if (!message.Contains("type") || !message.Contains("nonce"))
             {
                 OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
                 return 1;
             }
             foreach (var c in new[] { "\\" })
             {
-                str1 = str1.Replace(c, string.Empty);
+                message = message.Replace(c, string.Empty);
             }
-            Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(str1);
+            Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(message);
             string type = json["type"].Value<string>();
             extensionNonce = json["nonce"].Value<string>();
             if (type.Contains("CERT"))
@@ -63,8 +63,8 @@ namespace TeldaLia
                 return 0;
             }
 
-            var readhashtype = json["hashtype"].Value<string>();
-            if (readhashtype.ToLower().Equals("xml") || readhashtype.ToLower().Equals("xmlwithcert"))
+            var hashType = json["hashtype"].Value<string>();
+            if (hashType.ToLower().Equals("xml") || hashType.ToLower().Equals("xmlwithcert"))
             {
                 certBase64 = json["cert"].Value<string>();
                 if (json["hash"].Type == Newtonsoft.Json.Linq.JTokenType.Array)
@@ -81,18 +81,12 @@ namespace TeldaLia
 
         private void OpenErrorStandardStreamOut(string msgdata, string result)
         {
-            string a = "{\"api\": 1,\"nonce\": ";
-            string c = ",\"result\": \"";
-            string b = "}";
-            string str = a + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + c + result + "\",\"message\": " + Newtonsoft.Json.JsonConvert.ToString(msgdata) + b;
+            string str = "{\"api\": 1,\"nonce\": " + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + ",\"result\": \"" + result + "\",\"message\": " + Newtonsoft.Json.JsonConvert.ToString(msgdata) + "}";
             _responseCallback(str);
         }
         private void OpenStandardMessageStreamOut(string message, string result)
         {
-            string a = "{\"api\": 1,\"nonce\": ";
-            string c = ",\"result\": \"";
-            string b = "}";
-            string str = a + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + c + result + "\"," + message + b;
+            string str = "{\"api\": 1,\"nonce\": " + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + ",\"result\": \"" + result + "\"," + message + "}";
             _responseCallback(str);
         }
 
@@ -118,9 +112,9 @@ namespace TeldaLia
                 }
                 var certs = selection.GetEnumerator();
                 certs.MoveNext();
-                var nx = certs.Current;
-                certSerial = nx.SerialNumber;
-                certBase64 = Convert.ToBase64String(nx.Export(X509ContentType.Cert));
+                var cert = certs.Current;
+                certSerial = cert.SerialNumber;
+                certBase64 = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
                 store.Close();
             }
             catch (Exception ex)
@@ -159,10 +153,10 @@ namespace TeldaLia
                 var certs = store.Certificates.GetEnumerator();
                 while (certs.MoveNext())
                 {
-                    var nx = certs.Current;
-                    if (nx.GetSerialNumberString().ToUpper() == certInput.GetSerialNumberString().ToUpper())
+                    var cert = certs.Current;
+                    if (cert.GetSerialNumberString().ToUpper() == certInput.GetSerialNumberString().ToUpper())
                     {
-                        rsaCryptoService = (RSACryptoServiceProvider)nx.PrivateKey;
+                        rsaCryptoService = (RSACryptoServiceProvider)cert.PrivateKey;
                         if (rsaCryptoService != null)
                         {
                             break;
@@ -190,8 +184,8 @@ namespace TeldaLia
                 {
                     string hashValueXml = (string)token;
                     var hashBytes = Convert.FromBase64String(hashValueXml);
-                    var SignValue = Convert.ToBase64String(rsaCryptoService.SignHash(hashBytes, CryptoConfig.MapNameToOID("SHA1")));
-                    arrSig.Add(SignValue);
+                    var signValue = Convert.ToBase64String(rsaCryptoService.SignHash(hashBytes, CryptoConfig.MapNameToOID("SHA1")));
+                    arrSig.Add(signValue);
                 }
                 OpenStandardMessageStreamOut("\"signature\":" + arrSig.ToString().Replace("\r\n", string.Empty) + ", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
             }

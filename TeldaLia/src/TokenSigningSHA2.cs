@@ -42,22 +42,22 @@ namespace TeldaLia
             }
         }
 
-        public int OpenStandardStreamIn(string str1)
+        public int OpenStandardStreamIn(string message)
         {
-            if (string.IsNullOrWhiteSpace(str1))
+            if (string.IsNullOrWhiteSpace(message))
             {
                 return 1;
             }
-            if (!str1.Contains("type") || !str1.Contains("nonce"))
+            if (!message.Contains("type") || !message.Contains("nonce"))
             {
                 OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
                 return 1;
             }
             foreach (var c in new[] { "\\" })
             {
-                str1 = str1.Replace(c, string.Empty);
+                message = message.Replace(c, string.Empty);
             }
-            Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(str1);
+            Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(message);
             string type = json["type"].Value<string>();
             extensionNonce = json["nonce"].Value<string>();
             if (type.Contains("CERT"))
@@ -66,8 +66,8 @@ namespace TeldaLia
                 return 0;
             }
 
-            var readhashtype = json["hashtype"].Value<string>();
-            if (readhashtype.ToLower().Equals("xml") || readhashtype.ToLower().Equals("xmlwithcert"))
+            var hashType = json["hashtype"].Value<string>();
+            if (hashType.ToLower().Equals("xml") || hashType.ToLower().Equals("xmlwithcert"))
             {
                 certBase64 = json["cert"].Value<string>();
                 if (json["hash"].Type == Newtonsoft.Json.Linq.JTokenType.Array)
@@ -84,18 +84,12 @@ namespace TeldaLia
 
         private void OpenErrorStandardStreamOut(string msgdata, string result)
         {
-            string a = "{\"api\": 1,\"nonce\": ";
-            string c = ",\"result\": \"";
-            string b = "}";
-            string str = a + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + c + result + "\",\"message\": " + Newtonsoft.Json.JsonConvert.ToString(msgdata) + b;
+            string str = "{\"api\": 1,\"nonce\": " + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + ",\"result\": \"" + result + "\",\"message\": " + Newtonsoft.Json.JsonConvert.ToString(msgdata) + "}";
             _responseCallback(str);
         }
         private void OpenStandardMessageStreamOut(string message, string result)
         {
-            string a = "{\"api\": 1,\"nonce\": ";
-            string c = ",\"result\": \"";
-            string b = "}";
-            string str = a + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + c + result + "\"," + message + b;
+            string str = "{\"api\": 1,\"nonce\": " + Newtonsoft.Json.JsonConvert.ToString(extensionNonce ?? "") + ",\"result\": \"" + result + "\"," + message + "}";
             _responseCallback(str);
         }
 
@@ -121,9 +115,9 @@ namespace TeldaLia
                 }
                 var certs = selection.GetEnumerator();
                 certs.MoveNext();
-                var nx = certs.Current;
-                certSerial = nx.SerialNumber;
-                certBase64 = Convert.ToBase64String(nx.Export(X509ContentType.Cert));
+                var cert = certs.Current;
+                certSerial = cert.SerialNumber;
+                certBase64 = Convert.ToBase64String(cert.Export(X509ContentType.Cert));
                 store.Close();
             }
             catch (Exception ex)
@@ -162,10 +156,10 @@ namespace TeldaLia
                 var certs = store.Certificates.GetEnumerator();
                 while (certs.MoveNext())
                 {
-                    var nx = certs.Current;
-                    if (nx.GetSerialNumberString().ToUpper() == certInput.GetSerialNumberString().ToUpper())
+                    var cert = certs.Current;
+                    if (cert.GetSerialNumberString().ToUpper() == certInput.GetSerialNumberString().ToUpper())
                     {
-                        rsaCryptoService = (RSACryptoServiceProvider)nx.PrivateKey;
+                        rsaCryptoService = (RSACryptoServiceProvider)cert.PrivateKey;
 
                         if (rsaCryptoService != null)
                         {
@@ -203,8 +197,8 @@ namespace TeldaLia
                 Newtonsoft.Json.Linq.JArray arrSig = new Newtonsoft.Json.Linq.JArray();
                 foreach (Newtonsoft.Json.Linq.JToken token in hashValue.Children())
                 {
-                    var hashValueBTyes = Convert.FromBase64String((string)token);
-                    var hashLength = hashValueBTyes.Length;
+                    var hashValueBytes = Convert.FromBase64String((string)token);
+                    var hashLength = hashValueBytes.Length;
                     var oid = GetOID(hashLength);
                     var signature = Sign((string)token, oid);
                     arrSig.Add(signature);
@@ -288,11 +282,8 @@ namespace TeldaLia
                             rsaFormatter.SetHashAlgorithm(oid);
 
                             var bytesToBeSigned = Convert.FromBase64String(s);
-                            using (SHA256 sha256 = SHA256.Create())
-                            {
-                                byte[] signedBytes = rsaFormatter.CreateSignature(Convert.FromBase64String(s));
-                                return Convert.ToBase64String(signedBytes);
-                            }
+                            byte[] signedBytes = rsaFormatter.CreateSignature(bytesToBeSigned);
+                            return Convert.ToBase64String(signedBytes);
                         }
 
 
@@ -310,7 +301,7 @@ namespace TeldaLia
                     }
                 }
 
-            } while (i < 5 && signature == null);
+            } while (i < TRY_TIME && signature == null);
 
             if (error != null)
             {
@@ -323,8 +314,8 @@ namespace TeldaLia
         {
             try
             {
-                var hashValueBTyes = Convert.FromBase64String(hashValue);
-                var hashLength = hashValueBTyes.Length;
+                var hashValueBytes = Convert.FromBase64String(hashValue);
+                var hashLength = hashValueBytes.Length;
                 GetPrivateKey(certBase64);
                 OpenStandardMessageStreamOut("\"signature\":\"" + Sign(hashValue, GetOID(hashLength)) + "\", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
             }

@@ -254,7 +254,7 @@ namespace TeldaLia
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
             SercurityProtocolUtils.ValidateProtocolSecurity(); // check and update version TLS 1.2
 
-            string idSyncStr = "";
+            string marker = "";
             string penddingTaxCode = "";
             string adminTaxCode = "";
             int idResync = 0;
@@ -265,8 +265,8 @@ namespace TeldaLia
             bool syncSuccess = false;
 
             String[] lines;
-            string isScheduleStart;
-            string taxCode_proxy;
+            string typeSync;
+            string domain;
             List<SyncExecutionProgressDto> syncExecutionProgress;
                 // doc file
             try
@@ -277,9 +277,9 @@ namespace TeldaLia
                     try
                     {
                         string[] inforData = System.IO.File.ReadAllLines(statusFile.FullName);
-                        idSyncStr = inforData[0];
+                        marker = inforData[0];
                         penddingTaxCode = inforData[1];
-                        isScheduleStart = inforData[3];
+                        typeSync = inforData[3];
                         idResync = 0;
 
                         // Units for which this returns true are skipped. When it returns false,
@@ -291,20 +291,20 @@ namespace TeldaLia
                             {
                                 // Contains is used rather than equality, so a marker that merely
                                 // includes Done or Syncing also skips the unit.
-                                if (!idSyncStr.Contains(StatusServices.Done.ToString()))
+                                if (!marker.Contains(StatusServices.Done.ToString()))
                                 {
-                                    if (!idSyncStr.Contains(StatusServices.Syncing.ToString()))
+                                    if (!marker.Contains(StatusServices.Syncing.ToString()))
                                     {
                                         logger.Info("Start auto sync for " + penddingTaxCode + " at " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
                                         lines = File.ReadAllLines(Path.Combine(FileUtils.GetMetadataPath(), "data_" + penddingTaxCode + ".txt"));
-                                        taxCode_proxy = lines[2];
+                                        domain = lines[2];
                                         adminTaxCode = lines[0];
                                         string adminTaxCodePass = lines[1]; // pass
 
                                         // get tax_code
                                         string proxyCode = lines.Length > 3 ? lines[3] : null;
-                                        syncExecutionProgress = PurchaseInvUtils.GetTimesSync(taxCode_proxy, adminTaxCode, adminTaxCodePass, penddingTaxCode, 0, proxyCode);
-                                        PurchaseInvUtils.GetTaxCodeExcludes(taxCode_proxy, adminTaxCode, adminTaxCodePass, proxyCode);
+                                        syncExecutionProgress = PurchaseInvUtils.GetTimesSync(domain, adminTaxCode, adminTaxCodePass, penddingTaxCode, 0, proxyCode);
+                                        PurchaseInvUtils.GetTaxCodeExcludes(domain, adminTaxCode, adminTaxCodePass, proxyCode);
                                         // Periods run in order. A failed period (syncSuccess
                                         // false) is recorded and the loop goes on, but an
                                         // exception ends the whole unit.
@@ -375,8 +375,8 @@ namespace TeldaLia
         /// </summary>
         private void SystemEvents_SessionEnding(object sender, Microsoft.Win32.SessionEndingEventArgs e)
         {
-                    try { ConnectedUnits.DeletePending(); }
-                    catch (Exception ex) { logger.Error("Connection cleanup failed", ex); }
+            try { ConnectedUnits.DeletePending(); }
+            catch (Exception ex) { logger.Error("Connection cleanup failed", ex); }
             if (e.Reason == Microsoft.Win32.SessionEndReasons.SystemShutdown)
             {
                 try {
@@ -405,7 +405,7 @@ namespace TeldaLia
                     string[] inforData = System.IO.File.ReadAllLines(statusFile.FullName);
                     if (inforData[0].Contains(StatusServices.Syncing.ToString()))
                     {
-                        inforData[0] = StatusServices.Done.ToString(); ;
+                        inforData[0] = StatusServices.Done.ToString();
                         inforData[2] = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                         File.WriteAllLines(statusFile.FullName, inforData);
                     }
@@ -445,7 +445,7 @@ namespace TeldaLia
         {
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
             SercurityProtocolUtils.ValidateProtocolSecurity(); // check and update version TLS 1.2
-            string idPn = "";
+            string marker = "";
             string penddingTaxCode = "";
             string adminTaxCode = "";
             string typeSync = "";
@@ -464,14 +464,14 @@ namespace TeldaLia
                     try
                     {
                         string[] inforData = System.IO.File.ReadAllLines(statusFile.FullName);
-                        idPn = inforData[0];
+                        marker = inforData[0];
                         penddingTaxCode = inforData[1];
                         adminTaxCode = inforData[2];
                         typeSync = inforData[3];
                         idResync = int.Parse(inforData[4]);
 
                         String[] lines = File.ReadAllLines(Path.Combine(FileUtils.GetMetadataPath(), "data_" + penddingTaxCode + ".txt"));
-                        string taxCode_proxy = lines[2];
+                        string domain = lines[2];
                         string adminTaxCodeUser = lines[0];
                         string adminTaxCodePass = lines[1];
                         string proxyCode = lines.Length > 3 ? lines[3] : null;
@@ -480,16 +480,15 @@ namespace TeldaLia
                         {
                             try
                             {
-                                SyncExecutionProgressDto syncProgress = PurchaseInvUtils.GetLastProcessSyncing(taxCode_proxy, adminTaxCodeUser, adminTaxCodePass, penddingTaxCode, 0, proxyCode);
+                                SyncExecutionProgressDto syncProgress = PurchaseInvUtils.GetLastProcessSyncing(domain, adminTaxCodeUser, adminTaxCodePass, penddingTaxCode, 0, proxyCode);
                                 if (syncProgress != null)
                                 {
                                     logger.Info("Start re-sync for " + penddingTaxCode + " at " + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
-                                    PurchaseInvUtils.GetTaxCodeExcludes(taxCode_proxy, adminTaxCodeUser, adminTaxCodePass, proxyCode);
+                                    PurchaseInvUtils.GetTaxCodeExcludes(domain, adminTaxCodeUser, adminTaxCodePass, proxyCode);
                                     // The last sync time from the server wins. The file date is
-                                    // parsed only when that is null, so the cast below cannot
-                                    // fail.
-                                    DateTime? fromDate =
-                                        PurchaseInvUtils.GetLastSync(taxCode_proxy, adminTaxCodeUser, adminTaxCodePass, penddingTaxCode, 0, proxyCode)
+                                    // parsed only when that is null.
+                                    DateTime fromDate =
+                                        PurchaseInvUtils.GetLastSync(domain, adminTaxCodeUser, adminTaxCodePass, penddingTaxCode, 0, proxyCode)
                                         ?? DateTime.ParseExact(inforData[5], "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                                     
                                     DateTime toDate = DateTime.ParseExact(inforData[6], "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
@@ -500,7 +499,7 @@ namespace TeldaLia
                                         ForceTaxCode = penddingTaxCode,
                                         IdResync = idResync,
                                         SyncType = typeSync,
-                                        FromDate = (DateTime)fromDate,
+                                        FromDate = fromDate,
                                         ToDate = syncProgress.ToDate,
                                         IdProgress = syncProgress.IdProgress
                                     };
@@ -509,7 +508,7 @@ namespace TeldaLia
                                         UserName = penddingTaxCode,
                                         Type = typeSync,
                                         IdResync = idResync,
-                                        FromDate = (DateTime)fromDate,
+                                        FromDate = fromDate,
                                         ToDate = syncProgress.ToDate
                                     };
                                     TaxSyncing taxSyncing = new TaxSyncing();
@@ -605,7 +604,7 @@ namespace TeldaLia
                         if (ConnectedUnits.IsDisconnected(penddingTaxCode))
                             continue;
                         String[] lines = File.ReadAllLines(Path.Combine(FileUtils.GetMetadataPath(), "data_" + penddingTaxCode + ".txt"));
-                        string taxCode_proxy = lines[2];
+                        string domain = lines[2];
                         string adminTaxCode = lines[0];
                         string adminTaxCodePass = lines[1];
 
@@ -615,7 +614,7 @@ namespace TeldaLia
                         InvMissingDto model = new GarveVex.Dtos.InvMissingDto()
                         {
                             AdminTax = penddingTaxCode,
-                            Domain = taxCode_proxy,
+                            Domain = domain,
                             AdminUser = adminTaxCode,
                             AdminPass = adminTaxCodePass,
                             TaxCode = proxyCode

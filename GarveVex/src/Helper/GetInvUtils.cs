@@ -30,7 +30,7 @@ namespace GarveVex.Helper
             // already be URL-safe.
             string param = $"nbmst={purchaseInvTG.NBMST}&khhdon={purchaseInvTG.KHHDon}&shdon={purchaseInvTG.SHDon}&khmshdon={purchaseInvTG.KHMSHDon}";
             PurchaseInvTG result = new PurchaseInvTG();
-            int messageCount = 0;
+            int failedAttempts = 0;
             var url = $"{TaxPortalUrl}/query/invoices/detail?{param}";
             // The loop makes at most three requests. It counts both non-OK responses and OK
             // responses whose body deserializes to null, and it does not wait between attempts.
@@ -51,15 +51,15 @@ namespace GarveVex.Helper
                     }
                     else
                     {
-                        messageCount++;
+                        failedAttempts++;
                     }
                 }
                 else
                 {
-                    messageCount++;
+                    failedAttempts++;
                 }
             }
-            while (messageCount < 3);
+            while (failedAttempts < 3);
             // Null means all three attempts failed. Callers treat null as "no invoice".
             return null;
         }
@@ -131,7 +131,7 @@ namespace GarveVex.Helper
                 {
                     isMarkup = true;
                     value = "";
-                    value += BinDingCks(resultData.Nbcks);
+                    value += BindingCks(resultData.Nbcks);
                 }
                 else if (info.Name.Equals("Thttlphi") && resultData.Thttlphi != null)
                 {
@@ -208,7 +208,7 @@ namespace GarveVex.Helper
             return table;
         }
 
-        private static string BinDingCks(string Nbcks)
+        private static string BindingCks(string Nbcks)
         {
             // Nbcks is a JSON string, and only its Subject and SigningTime fields are shown in the
             // signature box.

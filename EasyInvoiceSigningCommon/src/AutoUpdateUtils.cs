@@ -72,12 +72,12 @@ namespace EasyInvoiceSigning.Common
                         ExtractCompress(updatePath);
                         Compress(updatePath);
 
-                        ProcessStartInfo Info = new ProcessStartInfo();
-                        Info.FileName = Path.Combine(updatePath, "ZipExtractor.exe");
-                        Info.UseShellExecute = true;
-                        Info.Verb = "runas";
-                        Info.Arguments = "\"" + zipPath + "\" \"" + extractPath + "\" \"" + exePath + "\"";
-                        Process.Start(Info);
+                        ProcessStartInfo startInfo = new ProcessStartInfo();
+                        startInfo.FileName = Path.Combine(updatePath, "ZipExtractor.exe");
+                        startInfo.UseShellExecute = true;
+                        startInfo.Verb = "runas";
+                        startInfo.Arguments = "\"" + zipPath + "\" \"" + extractPath + "\" \"" + exePath + "\"";
+                        Process.Start(startInfo);
                         Exit();
                     }
                 }
@@ -170,7 +170,7 @@ namespace EasyInvoiceSigning.Common
         public static void Compress(string folder)
         {
             DirectoryInfo info = new DirectoryInfo(folder);
-            var pairs = info.GetFiles("*.*").Where(x => !x.Name.Contains(".zip") && !x.Name.Contains("ZipExtractor"));
+            var files = info.GetFiles("*.*").Where(x => !x.Name.Contains(".zip") && !x.Name.Contains("ZipExtractor"));
             string zipPath = Path.Combine(folder, "All.zip");
             if (File.Exists(zipPath))
             {
@@ -181,9 +181,9 @@ namespace EasyInvoiceSigning.Common
 
             using (var zip = ZipArchive.Create())
             {
-                foreach (FileInfo pair in pairs)
+                foreach (FileInfo file in files)
                 {
-                    zip.AddEntry(Path.GetFileName(pair.FullName), File.OpenRead(pair.FullName), true, 0L, null);
+                    zip.AddEntry(Path.GetFileName(file.FullName), File.OpenRead(file.FullName), true, 0L, null);
                 }
 
                 using (var output = File.OpenWrite(zipPath))
